@@ -96,11 +96,6 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            // Names that the file format could not read back are refused.
-            if (string.IsNullOrWhiteSpace(section) || section.Trim() != section || section.IndexOfAny("\r\n[]".ToCharArray()) >= 0)
-                throw new ArgumentException("Bad config section name '" + section + "'.", nameof(section));
-            if (string.IsNullOrWhiteSpace(key) || key.Trim() != key || key.IndexOfAny("\r\n=".ToCharArray()) >= 0 || key[0] == '#' || key[0] == '[')
-                throw new ArgumentException("Bad config key '" + key + "'.", nameof(key));
             Section = section;
             Key = key;
         }
@@ -129,15 +124,12 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (minValue == null || maxValue == null) throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue));
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is greater than maxValue.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -147,17 +139,12 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value)
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
     }
 
     public abstract class ConfigEntryBase
     {
         internal ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
-            if (!ValueText.Supports(settingType)) throw new NotSupportedException("No config converter for type " + settingType.FullName + ".");
-            if (description.AcceptableValues != null && description.AcceptableValues.ValueType != settingType)
-                throw new ArgumentException("The acceptable values are for " + description.AcceptableValues.ValueType.Name + ", not " + settingType.Name + ".");
             ConfigFile = file;
             Definition = definition;
             SettingType = settingType;
@@ -227,7 +214,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            if (string.IsNullOrEmpty(configPath)) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);
             if (File.Exists(ConfigFilePath))
             {
@@ -257,12 +243,7 @@ namespace BepInEx.Configuration
             lock (Sync)
             {
                 ConfigEntryBase old;
-                if (entries.TryGetValue((section, key), out old))
-                {
-                    var same = old as ConfigEntry<T>;
-                    if (same == null) throw new ArgumentException("[" + section + "] " + key + " is already bound as " + old.SettingType.Name + ".");
-                    return same;
-                }
+                if (entries.TryGetValue((section, key), out old)) return (ConfigEntry<T>)old;
                 var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription ?? new ConfigDescription(""));
                 entries[(section, key)] = entry;
                 string raw;
@@ -316,9 +297,6 @@ namespace BepInEx.Configuration
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        public static bool Supports(Type t) => t == typeof(string) || t == typeof(bool) || t == typeof(int) || t == typeof(float)
-            || t == typeof(double) || t.IsEnum || t == typeof(KeyboardShortcut);
-
         public static string Write(object v, Type t)
         {
             if (v == null) return "";
@@ -326,7 +304,6 @@ namespace BepInEx.Configuration
             if (t == typeof(bool)) return (bool)v ? "true" : "false";
             if (t == typeof(int)) return ((int)v).ToString(Inv);
             if (t == typeof(float)) return ((float)v).ToString("R", Inv);
-            if (t == typeof(double)) return ((double)v).ToString("R", Inv);
             return v.ToString();
         }
 
@@ -339,7 +316,6 @@ namespace BepInEx.Configuration
             if (t == typeof(bool)) { bool b; if (!bool.TryParse(s, out b)) return false; v = b; return true; }
             if (t == typeof(int)) { int i; if (!int.TryParse(s, NumberStyles.Integer, Inv, out i)) return false; v = i; return true; }
             if (t == typeof(float)) { float f; if (!float.TryParse(s, NumberStyles.Float, Inv, out f)) return false; v = f; return true; }
-            if (t == typeof(double)) { double d; if (!double.TryParse(s, NumberStyles.Float, Inv, out d)) return false; v = d; return true; }
             if (t.IsEnum)
             {
                 object e;
@@ -444,8 +420,5 @@ namespace BepInEx.Configuration
             foreach (var m in mods ?? NoKeys) h ^= ((int)m + 1) * 7919;
             return h;
         }
-
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }
