@@ -159,7 +159,7 @@ namespace EasierAdmin
                 Tell("Keep giving on respawn: " + (keepGiving.Value ? "ON" : "OFF"));
             });
             HK("StripAll", "Strip everyone's weapons", KeyboardShortcut.Empty, StripAll);
-            for (int i = 0; i < 3; i++) { int n = i; HK("Broadcast" + (n + 1), "Send broadcast template " + (n + 1), KeyboardShortcut.Empty, () => Rc("broadcast " + broadcasts[n].Value)); }
+            for (int i = 0; i < 3; i++) { int n = i; HK("Broadcast" + (n + 1), "Send broadcast template " + (n + 1), KeyboardShortcut.Empty, () => Rc("broadcast " + Safe(broadcasts[n].Value))); }
             HK("ToggleGodMode", "Turn god mode on or off", KeyboardShortcut.Empty, () => godMode.Value = !godMode.Value);
             HK("ToggleFiring", "Turn allow firing on or off", KeyboardShortcut.Empty, () => allowFiring.Value = !allowFiring.Value);
             HK("ToggleTeamCount", "Show or hide the team count", KeyboardShortcut.Empty, () => teamCount.Value = !teamCount.Value);
@@ -179,7 +179,7 @@ namespace EasierAdmin
             // The private message needs a local player and remote console login. The log line
             // above is written in every case.
             if (mgr == null || mgr.clientRoundPlayerManager == null || mgr.clientRoundPlayerManager.LocalPlayer == null || !Admin) return;
-            mgr.pMenuPanel.ManualConsoleExecute("rc serverAdmin privateMessage " + mgr.clientRoundPlayerManager.LocalPlayer.NetworkPlayerID + " " + text);
+            mgr.pMenuPanel.ManualConsoleExecute("rc serverAdmin privateMessage " + mgr.clientRoundPlayerManager.LocalPlayer.NetworkPlayerID + " " + Safe(text));
         }
 
         static string KeyText(KeyboardShortcut k) => k.MainKey == KeyCode.None ? "not set" : k.ToString();
@@ -251,7 +251,7 @@ namespace EasierAdmin
             a.Section(Guid, "Macros and broadcasts", s =>
             {
                 s.Button("Run macro 1", () => RunMacro(0)); s.Button("Run macro 2", () => RunMacro(1));
-                for (int i = 0; i < 3; i++) { int n = i; s.Button("Broadcast " + (n + 1), () => Rc("broadcast " + broadcasts[n].Value), null, "Sends broadcast " + (n + 1) + " to everyone."); }
+                for (int i = 0; i < 3; i++) { int n = i; s.Button("Broadcast " + (n + 1), () => Rc("broadcast " + Safe(broadcasts[n].Value)), null, "Sends broadcast " + (n + 1) + " to everyone."); }
                 s.TextField("Macro 1", macroText[0]); s.TextField("Macro 2", macroText[1]);
                 for (int i = 0; i < 3; i++) s.TextField("Broadcast " + (i + 1), broadcasts[i]);
             });
@@ -338,7 +338,7 @@ namespace EasierAdmin
             PlayerRow.AddAction(Guid, "Give weapon", StockRowButton.Reward, id => { Give(new[] { id }, new[] { pick.Value.ToString() }); Tell("Gave a " + KindName(pick.Value).ToLowerInvariant() + " to player " + id + "."); }, () => fRowGive.Value);
             PlayerRow.AddAction(Guid, "Give loadout 1", StockRowButton.Reward, id => { Give(new[] { id }, Split(loadouts[0].Value)); Tell("Gave loadout 1 to player " + id + "."); }, () => fRowLoadout.Value);
             PlayerRow.AddAction(Guid, "Strip weapons", StockRowButton.Kick, id => { Rc("carbonPlayers dropAllWeapons " + id); Tell("Stripped the weapons of player " + id + "."); }, () => fRowStrip.Value);
-            for (int i = 0; i < 3; i++) { int n = i; PlayerRow.AddAction(Guid, "Slay (reason " + (n + 1) + ")", StockRowButton.Slay, id => { Rc("serverAdmin slay " + id + " " + slayReasons[n].Value); Tell("Slew player " + id + ": " + slayReasons[n].Value); }, () => fRowSlay.Value); }
+            for (int i = 0; i < 3; i++) { int n = i; PlayerRow.AddAction(Guid, "Slay (reason " + (n + 1) + ")", StockRowButton.Slay, id => { Rc("serverAdmin slay " + id + " " + Safe(slayReasons[n].Value)); Tell("Slew player " + id + ": " + slayReasons[n].Value); }, () => fRowSlay.Value); }
             PlayerRow.AddAction(Guid, "Warn", StockRowButton.Kick, Warn, () => fWarn.Value);
             PlayerRow.AddAction(Guid, "Kick (warnings)", StockRowButton.KickBan, id => KickWarned(id), () => fWarn.Value);
             PlayerRow.AddAction(Guid, "Watch in chat", StockRowButton.Admin, WatchToggle, () => fAlerts.Value);
@@ -348,6 +348,10 @@ namespace EasierAdmin
         // ---------------------------------------------------------------- actions
 
         static bool Admin => ClientRemoteConsoleAccessManager.loggedOn;
+
+        // Free text put into an rc command: a ';' would start another command, so it becomes a
+        // comma, and line breaks become spaces.
+        static string Safe(string s) => (s ?? "").Replace(";", ",").Replace("\r", " ").Replace("\n", " ").Trim();
 
         static void Rc(string cmd) => Rc(new[] { cmd });
 
@@ -582,7 +586,7 @@ namespace EasierAdmin
             if (tag.Length == 0) { Tell("Set a regiment tag first."); return; }
             // Bots are excluded, and tags are compared trimmed and ignoring case.
             var ids = Players().Where(p => !p.Bot && string.Equals(p.Tag.Trim(), tag, StringComparison.OrdinalIgnoreCase)).Select(p => p.Id).ToList();
-            Rc(ids.Select(id => "serverAdmin privateMessage " + id + " " + text));
+            Rc(ids.Select(id => "serverAdmin privateMessage " + id + " " + Safe(text)));
             Tell(ids.Count == 0 ? "Nobody wearing the tag " + tag + " is in the server." : "Messaged " + ids.Count + " players in " + tag + ".");
         }
 
@@ -896,7 +900,7 @@ namespace EasierAdmin
             warns[name] = n;
             SaveWarns();
             int max = warnMax.Value;
-            Rc("serverAdmin privateMessage " + id + " Admin warning " + n + "/" + max + ": " + warnReason.Value);
+            Rc("serverAdmin privateMessage " + id + " Admin warning " + n + "/" + max + ": " + Safe(warnReason.Value));
             // AdminChat sends this only when sharing is on. The text format is parsed by
             // ChatPrefix on other admins' clients.
             AdminChat("[EA] WARN " + n + "/" + max + " " + name + " (#" + id + "): " + warnReason.Value);
@@ -933,7 +937,7 @@ namespace EasierAdmin
                 return;
             }
             kickArmId = -1;
-            Rc("serverAdmin kick " + id + " " + n + " warnings: " + warnReason.Value);
+            Rc("serverAdmin kick " + id + " " + n + " warnings: " + Safe(warnReason.Value));
             AdminChat("[EA] KICKED " + name + " after " + n + " warnings");
             Tell("Kicked " + name + ".");
         }
@@ -1331,14 +1335,14 @@ namespace EasierAdmin
                 if (offerWarn) bx += bw + 6f;
                 if (GUI.Button(new Rect(bx, y + 32f, bw, 24f), "Slay"))
                 {
-                    Rc("serverAdmin slay " + offerId + " " + offerReason);
+                    Rc("serverAdmin slay " + offerId + " " + Safe(offerReason));
                     Tell("Slew " + offerName + ".");
                     offerId = -1;
                 }
                 bx += bw + 6f;
                 if (GUI.Button(new Rect(bx, y + 32f, bw, 24f), "Kick"))
                 {
-                    Rc("serverAdmin kick " + offerId + " " + offerReason);
+                    Rc("serverAdmin kick " + offerId + " " + Safe(offerReason));
                     AdminChat("[EA] KICKED " + offerName + ": " + offerReason);
                     Tell("Kicked " + offerName + ".");
                     offerId = -1;

@@ -1339,7 +1339,7 @@ namespace EasierAdmin
             {
                 uLink.NetworkView view = uLinkNetworkConnectionsCollection.LocalNetworkView;
                 uLink.BitStream stream = view.ObtainBitstreamForRPC();
-                SendChatMessagePacket.WriteBitStream(stream, text, 12);
+                SendChatMessagePacket.WriteBitStream(stream, text, (int)TextChatChannel.Admin);
                 view.SendRPCToServer("scm", stream);
             }
             catch (Exception e) { I.Logger.LogWarning("admin chat: " + e.Message); }

@@ -47,7 +47,7 @@ namespace Host
             ClientComponentReferenceManager.ClientInstance = new ClientComponentReferenceManager { clientRoundPlayerManager = manager, pMenuPanel = new PMenuPanel() };
             ClientHoldfastGameStateManager.Instance = new ClientHoldfastGameStateManager { CurrentLobbyServerName = "Local test server" };
             uLinkNetworkConnectionsCollection.LocalNetworkView = new uLink.NetworkView();
-            uLink.NetworkView.Sent = (rpc, s) => Console.WriteLine("[admin chat] " + s.Values.OfType<string>().FirstOrDefault());
+            uLink.NetworkView.Sent = (rpc, s) => Console.WriteLine("[admin chat] (" + (TextChatChannel)s.Values.OfType<int>().FirstOrDefault() + ") " + s.Values.OfType<string>().FirstOrDefault());
             panel = new UIRoundPlayersControlPanel();
             playersTab = new PMenuTabButton { tabType = PMenuTabType.Players };
             Start();

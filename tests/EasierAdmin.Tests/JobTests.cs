@@ -99,13 +99,13 @@ namespace EasierAdmin.Tests
             var o = HostRun.Run(Setup + "set Share warnings in admin chat = on\nrow Warn 3\nrow Warn 3\nrow Kick (warnings) 3\nrow Warn 3\ngui\nrestart\nlogin\nclick Show tonight's warnings\n" +
                 "row Kick (warnings) 3\nrow Kick (warnings) 3\nclick Reset warnings\nclick Reset warnings\nclick Show tonight's warnings\n");
             Assert.Contains("[console] rc serverAdmin privateMessage 3 Admin warning 2/3: Follow the event rules\n", o);
-            Assert.Contains("[admin chat] [EA] WARN 3/3 Carl (#3): Follow the event rules\n", o);
+            Assert.Contains("[admin chat] (Admin) [EA] WARN 3/3 Carl (#3): Follow the event rules\n", o);
             Assert.Contains("Carl has 2 of 3 warnings.", o);
             Assert.Contains("[box] <b>Carl</b> has had their <b>3rd</b> warning. Slay or kick?", o);
             Assert.Contains("Warnings tonight: Carl 3", o);
             Assert.Contains("Click Kick (warnings) again within 5 seconds to kick Carl.", o);
             Assert.Contains("[console] rc serverAdmin kick 3 3 warnings: Follow the event rules\n", o);
-            Assert.Contains("[admin chat] [EA] KICKED Carl after 3 warnings", o);
+            Assert.Contains("[admin chat] (Admin) [EA] KICKED Carl after 3 warnings", o);
             Assert.Contains("No warnings tonight.", o);
         }
 
