@@ -467,7 +467,7 @@ namespace EasierAdmin
         {
             try { Enum.Parse(typeof(WeaponType), n); return true; } catch { return false; }
         }
-        static string KindName(WeaponKind k) => k.ToString().Replace("_", " ").Replace("WW1 ", "WW1 ");
+        static string KindName(WeaponKind k) => k.ToString().Replace("_", " ");
 
         static bool TryKind(string token, out WeaponKind k)
         {

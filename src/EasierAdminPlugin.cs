@@ -818,7 +818,7 @@ namespace EasierAdmin
 
         private static string KindName(WeaponKind k)
         {
-            return k.ToString().Replace("_", " ").Replace("WW1 ", "WW1 ");
+            return k.ToString().Replace("_", " ");
         }
 
         /// <summary>
@@ -1741,7 +1741,7 @@ namespace EasierAdmin
             catch (Exception e) { Logger.LogWarning("Could not hook " + t.Name + "." + method + " (that feature is off): " + e.Message); }
         }
 
-        private List<EasierAdminPlugin.P> cache = new List<EasierAdminPlugin.P>();
+        private List<P> cache = new List<P>();
         /// <summary>
         /// Ids alive at the last poll. A player alive now who was not alive then has just spawned.
         /// </summary>
@@ -2073,7 +2073,7 @@ namespace EasierAdmin
 
         private static string ServerName()
         {
-            try { return HoldfastGame.ClientHoldfastGameStateManager.Instance?.CurrentLobbyServerName ?? ""; }
+            try { return ClientHoldfastGameStateManager.Instance?.CurrentLobbyServerName ?? ""; }
             catch { return ""; }
         }
 
