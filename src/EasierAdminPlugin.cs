@@ -2119,9 +2119,9 @@ namespace EasierAdmin
         private static string EventRef(string victim)
         {
             // Key shared by entries about the same victim on the same server in the same minute.
-            // UTC ticks are 100 ns, so dividing by 600,000,000 counts whole minutes. Two reports
-            // two seconds apart across a minute boundary still get different keys.
-            return victim + "|" + ServerName() + "|" + (DateTime.UtcNow.Ticks / 600000000L);
+            // Dividing UTC ticks by the ticks per minute counts whole minutes. Two reports two
+            // seconds apart across a minute boundary still get different keys.
+            return victim + "|" + ServerName() + "|" + (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMinute);
         }
 
         /// <summary>
