@@ -366,11 +366,11 @@ namespace EasierAdmin
             for (int i = 0; i < all.Count; i += 8) mgr.pMenuPanel.ManualConsoleExecute("rc " + string.Join(" ; ", all.Skip(i).Take(8).ToArray()));
         }
 
-        struct P { public int Id; public string Name; public string Tag; public FactionCountry Faction; public PlayerClass Class; public bool Bot; public bool Alive; }
+        struct PlayerSnapshot { public int Id; public string Name; public string Tag; public FactionCountry Faction; public PlayerClass Class; public bool Bot; public bool Alive; }
 
-        static List<P> Players()
+        static List<PlayerSnapshot> Players()
         {
-            var r = new List<P>();
+            var r = new List<PlayerSnapshot>();
             var mgr = ClientComponentReferenceManager.ClientInstance;
             if (mgr == null || mgr.clientRoundPlayerManager == null) return r;
 
@@ -386,14 +386,14 @@ namespace EasierAdmin
             return r;
         }
 
-        static void Add(List<P> r, HashSet<int> seen, RoundPlayer p)
+        static void Add(List<PlayerSnapshot> r, HashSet<int> seen, RoundPlayer p)
         {
             // A player is added once per network id. The local player is appended after the round
             // list, and the seen set stops a duplicate when it is already listed.
             if (p == null || !seen.Add(p.NetworkPlayerID)) return;
             var rpi = p.PlayerRoundInformation;
             var details = rpi != null ? rpi.InitialDetails : null;
-            r.Add(new P
+            r.Add(new PlayerSnapshot
             {
                 Id = p.NetworkPlayerID,
                 Name = details != null ? (string.IsNullOrEmpty(details.DisplayName) ? details.Name : details.DisplayName) : "Player " + p.NetworkPlayerID,
@@ -674,7 +674,7 @@ namespace EasierAdmin
 
         bool suppress;
         readonly Dictionary<string, KeyValuePair<float, string>> pendingSet = new Dictionary<string, KeyValuePair<float, string>>();
-        List<P> cache = new List<P>();
+        List<PlayerSnapshot> cache = new List<PlayerSnapshot>();
         float cacheAt;
 
         // game settings switches and sliders
@@ -1032,8 +1032,8 @@ namespace EasierAdmin
         static string Short(string s) { return s.Length <= 14 ? s : s.Substring(0, 14); }
 
         /// <summary>
-        /// P is a struct, so a missing id yields a default with a null Name, and the "Player
-        /// &lt;id&gt;" fallback applies.
+        /// PlayerSnapshot is a struct, so a missing id yields a default with a null Name, and the
+        /// "Player &lt;id&gt;" fallback applies.
         /// </summary>
         static string NameOf(int id) { return Players().FirstOrDefault(x => x.Id == id).Name ?? ("Player " + id); }
 

@@ -669,12 +669,12 @@ namespace EasierAdmin
         }
 
         // ---------- players ----------
-        private struct P
+        private struct PlayerSnapshot
         {
             /// <summary>
-            /// Snapshot of one round player made by Add. Because P is a struct, FirstOrDefault over
-            /// a list of them gives a default P with null Name and Tag when no id matches, and
-            /// NameOf and TagOf rely on that.
+            /// Snapshot of one round player made by Add. Because PlayerSnapshot is a struct,
+            /// FirstOrDefault over a list of them gives a default PlayerSnapshot with null Name and
+            /// Tag when no id matches, and NameOf and TagOf rely on that.
             /// </summary>
             public int Id;
             public string Name;
@@ -686,13 +686,13 @@ namespace EasierAdmin
         }
 
         /// <summary>
-        /// Collects every round player plus the local player as P snapshots, each id once. With no
+        /// Collects every round player plus the local player as snapshots, each id once. With no
         /// client or player manager it returns an empty list, so callers that act on players do
         /// nothing outside a server.
         /// </summary>
-        private static List<P> Players()
+        private static List<PlayerSnapshot> Players()
         {
-            var r = new List<P>();
+            var r = new List<PlayerSnapshot>();
             var cm = ClientComponentReferenceManager.ClientInstance;
             if (cm == null || cm.clientRoundPlayerManager == null) return r;
             var mgr = cm.clientRoundPlayerManager;
@@ -707,12 +707,12 @@ namespace EasierAdmin
         /// falls back to 'Player &lt;id&gt;' when round details are missing. Missing start data
         /// gives the default faction and class.
         /// </summary>
-        private static void Add(List<P> r, HashSet<int> seen, RoundPlayer p)
+        private static void Add(List<PlayerSnapshot> r, HashSet<int> seen, RoundPlayer p)
         {
             if (p == null || !seen.Add(p.NetworkPlayerID)) return;
             var info = p.PlayerRoundInformation;
             var d = info != null ? info.InitialDetails : null;
-            r.Add(new P
+            r.Add(new PlayerSnapshot
             {
                 Id = p.NetworkPlayerID,
                 Name = d != null ? (string.IsNullOrEmpty(d.DisplayName) ? d.Name : d.DisplayName) : "Player " + p.NetworkPlayerID,
@@ -1172,8 +1172,8 @@ namespace EasierAdmin
         // ---------- warnings ----------
         private static string NameOf(int id)
         {
-            // Current display name for an id. When no player has that id, the default P has a null
-            // Name, so 'Player <id>' is used.
+            // Current display name for an id. When no player has that id, the default
+            // PlayerSnapshot has a null Name, so 'Player <id>' is used.
             return Players().FirstOrDefault(x => x.Id == id).Name ?? "Player " + id;
         }
 
@@ -1741,7 +1741,7 @@ namespace EasierAdmin
             catch (Exception e) { Logger.LogWarning("Could not hook " + t.Name + "." + method + " (that feature is off): " + e.Message); }
         }
 
-        private List<P> cache = new List<P>();
+        private List<PlayerSnapshot> cache = new List<PlayerSnapshot>();
         /// <summary>
         /// Ids alive at the last poll. A player alive now who was not alive then has just spawned.
         /// </summary>
@@ -2085,8 +2085,8 @@ namespace EasierAdmin
         }
 
         /// <summary>
-        /// Regiment tag for an id, or empty when the id is not found, since the default P has a
-        /// null Tag.
+        /// Regiment tag for an id, or empty when the id is not found, since the default
+        /// PlayerSnapshot has a null Tag.
         /// </summary>
         private static string TagOf(int id)
         {
@@ -2364,7 +2364,7 @@ namespace EasierAdmin
         }
 
         // The first other player whose name (or tag-stripped name) appears in the words.
-        private static P? NamedPlayer(string lower, string speaker)
+        private static PlayerSnapshot? NamedPlayer(string lower, string speaker)
         {
             // Splits the message into words of three or more characters, keeping square brackets.
             // A player matches when a word equals the lower-case name or the name without a
@@ -2483,7 +2483,7 @@ namespace EasierAdmin
         /// many have no tag. The difference line appears only with exactly two sides, so 26 against
         /// 22 shows 'Difference: 4' with the larger side named as ahead.
         /// </summary>
-        private static List<string> SideBalance(List<P> alive)
+        private static List<string> SideBalance(List<PlayerSnapshot> alive)
         {
             var lines = new List<string>();
             var sides = alive.GroupBy(p => p.Faction).OrderByDescending(g => g.Count()).ToList();
