@@ -745,8 +745,8 @@ namespace EasierAdmin
             int n; tks.TryGetValue(name, out n);
             tks[name] = ++n;
             SaveCounts(I.tkStore, tks);
-            // The same ficTag slot carries the TK tag into the kill log row.
-            ficTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
+            // The same killLogTag slot carries the TK tag into the kill log row.
+            killLogTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
             string m = a.KilledMethod == KilledMethod.Shot ? "shot" : a.KilledMethod == KilledMethod.Melee ? "melee" : a.KilledMethod.ToString();
             if (I.tkAlert.Value) AddAlert("<color=#ff9a3d><b>Teamkill</b></color> " + name + " killed " + PName(victim) + " (" + m + ", " + Ordinal(n) + " tonight)");
             // The offer is made at the limit and again on every teamkill after it.
@@ -1038,13 +1038,13 @@ namespace EasierAdmin
         static string NameOf(int id) { return Players().FirstOrDefault(x => x.Id == id).Name ?? ("Player " + id); }
 
         // A possible FIC is a shot kill where a teammate of the shooter stood close to the victim.
-        static string ficTag;
+        static string killLogTag;
 
         static void ScorePrefix(ClientRoundPlayer killer, ClientRoundPlayer victim, ScorableAction scorableAction)
         {
-            // ficTag is cleared first so a tag from an earlier kill is never carried onto this
+            // killLogTag is cleared first so a tag from an earlier kill is never carried onto this
             // one.
-            ficTag = null;
+            killLogTag = null;
             try
             {
                 if (I == null || !Admin || killer == null || victim == null || killer == victim) return;
@@ -1084,7 +1084,7 @@ namespace EasierAdmin
                 // FIC counts are held in memory only and are not saved like teamkills. They clear
                 // on restart or with Reset counts.
                 ficCount[who] = c + 1;
-                ficTag = " <color=#ff4a3d><b>[FIC?]</b></color>";
+                killLogTag = " <color=#ff4a3d><b>[FIC?]</b></color>";
                 if (I.ficAlert.Value) AddAlert("<color=#ff4a3d><b>FIC?</b></color> " + who + " shot " + PName(victim) + " at " + dist.ToString("0") + " m, " + mate + " was " + best.ToString("0.0") + " m from them (" + (c + 1) + " this round)");
             }
             catch (System.Exception e) { I.Logger.LogWarning("fic: " + e.Message); }
@@ -1126,7 +1126,7 @@ namespace EasierAdmin
         {
             // The tag set in ScorePrefix is appended to the next kill log name and then cleared,
             // so it is used once.
-            if (ficTag != null) { killerName = killerName + ficTag; ficTag = null; }
+            if (killLogTag != null) { killerName = killerName + killLogTag; killLogTag = null; }
         }
 
         static string SlotName(int k) { var l = ListNow(); return k < l.Count ? l[k].Name : null; }

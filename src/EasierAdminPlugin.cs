@@ -159,7 +159,7 @@ namespace EasierAdmin
         /// and used up by KillLogPrefix on the next kill-log row. ScorePrefix clears it at the
         /// start of every score so a tag is not carried over to a later kill.
         /// </summary>
-        private static string ficTag;
+        private static string killLogTag;
         private static readonly Dictionary<AlertColor, string> AlertPresets = new Dictionary<AlertColor, string>
         {
             {AlertColor.Yellow, "#FFCC33"}, {AlertColor.Orange, "#FF8A2A"}, {AlertColor.Red, "#FF4A3D"},
@@ -1479,7 +1479,7 @@ namespace EasierAdmin
             // Harmony prefix on the score display. For a player-kills-player action it stores the
             // death, sends teamkills to TrackTk and stops there. Shots at enemies go on to the FOL
             // and FIC checks, while melee and other enemy kills only have their death stored.
-            ficTag = null;
+            killLogTag = null;
             try
             {
                 if (I == null || !Admin || killer == null || victim == null || killer == victim) return;
@@ -1534,7 +1534,7 @@ namespace EasierAdmin
                 ficCount.TryGetValue(name, out had);
                 ficCount[name] = had + 1;
                 // Appended so that an FOL tag set just before stays beside it.
-                ficTag += " <color=#ff4a3d><b>[FIC?]</b></color>";
+                killLogTag += " <color=#ff4a3d><b>[FIC?]</b></color>";
                 death.Tags += " FIC?";
                 Record("fic", name, death.KillerTag, "shot " + death.Victim + " at " + dist.ToString("0") + " m while " + closest + " was in melee with them", null, EventRef(death.Victim));
                 if (I.ficAlert.Value)
@@ -1560,7 +1560,7 @@ namespace EasierAdmin
             tks[name] = n;
             SaveCounts(I.tkStore, tks);
             // Assigned, not appended, so a teamkill row carries only the TK tag.
-            ficTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
+            killLogTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
             var how = kill.KilledMethod == KilledMethod.Shot ? "shot" : kill.KilledMethod == KilledMethod.Melee ? "melee" : kill.KilledMethod.ToString();
             death.Tags += " TK";
             Record("tk", name, death.KillerTag, how + " " + death.Victim, null, EventRef(death.Victim));
@@ -1706,10 +1706,10 @@ namespace EasierAdmin
         /// </summary>
         private static void KillLogPrefix(ref string killerName)
         {
-            if (ficTag != null)
+            if (killLogTag != null)
             {
-                killerName = killerName + ficTag;
-                ficTag = null;
+                killerName = killerName + killLogTag;
+                killLogTag = null;
             }
         }
 
@@ -2320,7 +2320,7 @@ namespace EasierAdmin
             int near = sameSide.Count(p => p != killer && Vector3.Distance(p.PlayerTransform.position, kp) <= radius);
             if (near >= I.folMin.Value) return;
             var killerName = PName(killer);
-            ficTag += " <color=#e0b13d><b>[FOL?]</b></color>";
+            killLogTag += " <color=#e0b13d><b>[FOL?]</b></color>";
             death.Tags += " FOL?";
             if (I.folAlert.Value) AddAlert("<color=#e0b13d><b>FOL?</b></color> " + killerName + " shot " + PName(victim) + " with " + near + " teammate" + (near == 1 ? "" : "s") + " beside them");
             Record("fol", killerName, death.KillerTag, "shot " + death.Victim + " with " + near + " teammate(s) in line", null, EventRef(death.Victim));
