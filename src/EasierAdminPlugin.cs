@@ -2066,7 +2066,7 @@ namespace EasierAdmin
         /// <summary>
         /// Percent-encodes a value for a query string. Null becomes empty.
         /// </summary>
-        private static string Q(string s)
+        private static string UrlEncode(string s)
         {
             return Uri.EscapeDataString(s ?? "");
         }
@@ -2154,7 +2154,7 @@ namespace EasierAdmin
             recTitle = name;
             recRows = new List<string[]>();
             recSummary = "Loading...";
-            Http("/api/ea/record?name=" + Q(name) + "&me=" + Q(I.deviceId.Value), null, r =>
+            Http("/api/ea/record?name=" + UrlEncode(name) + "&me=" + UrlEncode(I.deviceId.Value), null, r =>
             {
                 if (r == null) { recSummary = "Couldn't reach the records server."; return; }
                 var lines = r.Split('\n');
@@ -2360,7 +2360,7 @@ namespace EasierAdmin
             if (cards.Count > 3) cards.RemoveAt(cards.Count - 1);
             // Fetches the target's record counts in the background. The card fills in when the
             // reply runs on the main thread, and a failed call leaves it blank.
-            Http("/api/ea/counts?n=" + Q(card.Target), null, r => { if (r != null) card.Rec = Compact(r.Split('\n')[0]); });
+            Http("/api/ea/counts?n=" + UrlEncode(card.Target), null, r => { if (r != null) card.Rec = Compact(r.Split('\n')[0]); });
         }
 
         // The first other player whose name (or tag-stripped name) appears in the words.
