@@ -18,7 +18,7 @@ namespace EasierAdmin
     public class EasierAdminPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.prilaria.easieradmin";
-        static EasierAdminPlugin I;
+        static EasierAdminPlugin Instance;
 
         ConfigEntry<WeaponKind> pick;
         ConfigEntry<bool> keepGiving, includeBots;
@@ -40,7 +40,7 @@ namespace EasierAdmin
 
         void Awake()
         {
-            I = this;
+            Instance = this;
             BindConfig();
             // Fun settings reset to defaults on every load without sending anything, since the
             // page cannot read the server's values.
@@ -174,8 +174,8 @@ namespace EasierAdmin
         static void Tell(string text)
         {
             var mgr = ClientComponentReferenceManager.ClientInstance;
-            I.Logger.LogInfo(text);
-            if (!I.fFeedback.Value) return;
+            Instance.Logger.LogInfo(text);
+            if (!Instance.fFeedback.Value) return;
             // The private message needs a local player and remote console login. The log line
             // above is written in every case.
             if (mgr == null || mgr.clientRoundPlayerManager == null || mgr.clientRoundPlayerManager.LocalPlayer == null || !Admin) return;
@@ -358,7 +358,7 @@ namespace EasierAdmin
         static void Rc(IEnumerable<string> cmds)
         {
             var mgr = ClientComponentReferenceManager.ClientInstance;
-            if (mgr == null || mgr.pMenuPanel == null) { I.Logger.LogWarning("not in a server"); return; }
+            if (mgr == null || mgr.pMenuPanel == null) { Instance.Logger.LogWarning("not in a server"); return; }
             var all = cmds.Where(x => !string.IsNullOrEmpty(x)).ToList();
             // Commands are sent eight to an rc line, joined with " ; ". For example, 20 commands
             // go out as three lines of 8, 8 and 4. Null and empty entries are dropped first, so an
@@ -408,7 +408,7 @@ namespace EasierAdmin
         /// <summary>
         /// Only living players are targets, and bots only when Include bots is on.
         /// </summary>
-        static IEnumerable<int> Targets() => Players().Where(p => p.Alive && (I.includeBots.Value || !p.Bot)).Select(p => p.Id);
+        static IEnumerable<int> Targets() => Players().Where(p => p.Alive && (Instance.includeBots.Value || !p.Bot)).Select(p => p.Id);
 
         // ---------------------------------------------------------------- weapons
 
@@ -559,7 +559,7 @@ namespace EasierAdmin
             // picker. After Give to everyone with Musket, a respawner gets the same musket
             // variant. After a loadout "Musket, Pistol", lastAllFor is "Musket,Pistol", which does
             // not match, so each respawner gets a fresh random variant of the picked type instead.
-            return lastAll != null && lastAllFor == I.pick.Value.ToString() ? lastAll : new[] { I.pick.Value.ToString() };
+            return lastAll != null && lastAllFor == Instance.pick.Value.ToString() ? lastAll : new[] { Instance.pick.Value.ToString() };
         }
 
         static void TakeAll(WeaponKind k)
@@ -582,7 +582,7 @@ namespace EasierAdmin
 
         static void MessageRegiment(string text)
         {
-            string tag = (I.regTag.Value ?? "").Trim();
+            string tag = (Instance.regTag.Value ?? "").Trim();
             if (tag.Length == 0) { Tell("Set a regiment tag first."); return; }
             // Bots are excluded, and tags are compared trimmed and ignoring case.
             var ids = Players().Where(p => !p.Bot && string.Equals(p.Tag.Trim(), tag, StringComparison.OrdinalIgnoreCase)).Select(p => p.Id).ToList();
@@ -695,7 +695,7 @@ namespace EasierAdmin
         static void LoadWarns()
         {
             warns.Clear();
-            var p = (I.warnStore.Value ?? "").Split('|');
+            var p = (Instance.warnStore.Value ?? "").Split('|');
             // The store looks like "yyyy-MM-dd|Name=2;Other=1". Anything from another night, or
             // malformed, loads as no warnings.
             if (p.Length < 2 || p[0] != Today()) return;
@@ -711,7 +711,7 @@ namespace EasierAdmin
         /// <summary>
         /// ';', '|' and '=' are removed from names so the string parses back in LoadWarns.
         /// </summary>
-        static void SaveWarns() { I.warnStore.Value = Today() + "|" + string.Join(";", warns.Select(k => k.Key.Replace(";", "").Replace("|", "").Replace("=", "") + "=" + k.Value).ToArray()); }
+        static void SaveWarns() { Instance.warnStore.Value = Today() + "|" + string.Join(";", warns.Select(k => k.Key.Replace(";", "").Replace("|", "").Replace("=", "") + "=" + k.Value).ToArray()); }
         ConfigEntry<bool> fFic;
         ConfigEntry<bool> ficAlert;
         ConfigEntry<float> ficMeleeRange, ficShooterMin;
@@ -724,11 +724,11 @@ namespace EasierAdmin
         /// Only one offer exists at a time. A new one replaces the old and lasts 30 s. Warning
         /// offers have no Warn button.
         /// </summary>
-        static void Offer(int id, string name, int n) { offerId = id; offerName = name; offerUntil = Time.unscaledTime + 30f; offerWarn = false; offerText = "<b>" + name + "</b> has had their <b>" + Ordinal(n) + "</b> warning. Slay or kick?"; offerReason = "Too many warnings: " + I.warnReason.Value; AddAlert("<color=#ff6a5a><b>" + Ordinal(n) + " warning</b></color> " + name); }
+        static void Offer(int id, string name, int n) { offerId = id; offerName = name; offerUntil = Time.unscaledTime + 30f; offerWarn = false; offerText = "<b>" + name + "</b> has had their <b>" + Ordinal(n) + "</b> warning. Slay or kick?"; offerReason = "Too many warnings: " + Instance.warnReason.Value; AddAlert("<color=#ff6a5a><b>" + Ordinal(n) + " warning</b></color> " + name); }
         /// <summary>
         /// A teamkill offer shows Warn only when the warnings feature is on.
         /// </summary>
-        static void OfferTk(int id, string name, int n) { offerId = id; offerName = name; offerUntil = Time.unscaledTime + 30f; offerWarn = I.fWarn.Value; offerText = "<b>" + name + "</b> has <b>" + n + "</b> teamkills tonight. Warn, slay or kick?"; offerReason = "Teamkilling (" + n + " teamkills)"; }
+        static void OfferTk(int id, string name, int n) { offerId = id; offerName = name; offerUntil = Time.unscaledTime + 30f; offerWarn = Instance.fWarn.Value; offerText = "<b>" + name + "</b> has <b>" + n + "</b> teamkills tonight. Warn, slay or kick?"; offerReason = "Teamkilling (" + n + " teamkills)"; }
 
         ConfigEntry<bool> fTk, tkAlert, tkArty;
         ConfigEntry<int> tkMax;
@@ -737,20 +737,20 @@ namespace EasierAdmin
         static void TrackTk(ClientRoundPlayer killer, ClientRoundPlayer victim, PlayerKilledPlayerScorableAction a)
         {
             // Only shots and melee count unless CountArtillery is on.
-            if (!(a.KilledMethod == KilledMethod.Shot || a.KilledMethod == KilledMethod.Melee) && !I.tkArty.Value) return;
+            if (!(a.KilledMethod == KilledMethod.Shot || a.KilledMethod == KilledMethod.Melee) && !Instance.tkArty.Value) return;
             // If the stored date is from an earlier night, the in-memory counts are dropped before
             // counting.
-            if ((I.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
+            if ((Instance.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
             string name = PName(killer);
             int n; tks.TryGetValue(name, out n);
             tks[name] = ++n;
-            SaveCounts(I.tkStore, tks);
+            SaveCounts(Instance.tkStore, tks);
             // The same killLogTag slot carries the TK tag into the kill log row.
             killLogTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
             string m = a.KilledMethod == KilledMethod.Shot ? "shot" : a.KilledMethod == KilledMethod.Melee ? "melee" : a.KilledMethod.ToString();
-            if (I.tkAlert.Value) AddAlert("<color=#ff9a3d><b>Teamkill</b></color> " + name + " killed " + PName(victim) + " (" + m + ", " + Ordinal(n) + " tonight)");
+            if (Instance.tkAlert.Value) AddAlert("<color=#ff9a3d><b>Teamkill</b></color> " + name + " killed " + PName(victim) + " (" + m + ", " + Ordinal(n) + " tonight)");
             // The offer is made at the limit and again on every teamkill after it.
-            if (n >= I.tkMax.Value) OfferTk(killer.NetworkPlayerID, name, n);
+            if (n >= Instance.tkMax.Value) OfferTk(killer.NetworkPlayerID, name, n);
         }
 
         static int LocalId() { var mgr = ClientComponentReferenceManager.ClientInstance; return mgr != null && mgr.clientRoundPlayerManager != null && mgr.clientRoundPlayerManager.LocalPlayer != null ? mgr.clientRoundPlayerManager.LocalPlayer.NetworkPlayerID : -2; }
@@ -765,9 +765,9 @@ namespace EasierAdmin
         {
             // This fallback colour is used when there is no instance or the hex does not parse.
             UnityEngine.Color c = new UnityEngine.Color(1f, 0.8f, 0.2f);
-            if (I != null)
+            if (Instance != null)
             {
-                string h = I.alertColor.Value == AlertColor.Custom ? (I.alertCustom.Value ?? "").Trim() : AlertPresets[I.alertColor.Value];
+                string h = Instance.alertColor.Value == AlertColor.Custom ? (Instance.alertCustom.Value ?? "").Trim() : AlertPresets[Instance.alertColor.Value];
                 // A custom colour is accepted with or without the leading '#'.
                 if (h.Length > 0 && h[0] != '#') h = "#" + h;
                 UnityEngine.Color parsed;
@@ -794,7 +794,7 @@ namespace EasierAdmin
             // prefix, and textEntry is by ref so the highlight replaces the shown text.
             try
             {
-                if (I == null || !Admin || string.IsNullOrEmpty(textEntry)) return;
+                if (Instance == null || !Admin || string.IsNullOrEmpty(textEntry)) return;
                 // Rich text tags are stripped before matching, so a tag can neither hide a word
                 // nor fake one.
                 string plain = Clean(textEntry);
@@ -822,12 +822,12 @@ namespace EasierAdmin
                 }
                 // Own messages, non-chat entries and negative sender ids (system lines) are never
                 // highlighted.
-                if (!I.fAlerts.Value || entryType != TextChatEntryType.CHAT_ENTRY || playerID < 0 || playerID == LocalId()) return;
+                if (!Instance.fAlerts.Value || entryType != TextChatEntryType.CHAT_ENTRY || playerID < 0 || playerID == LocalId()) return;
                 string sender = NameOf(playerID), lower = plain.ToLowerInvariant(), why = null;
-                foreach (var w in Split(I.watchNames.Value, ','))
+                foreach (var w in Split(Instance.watchNames.Value, ','))
                     if (string.Equals(w, sender, System.StringComparison.OrdinalIgnoreCase)) { why = "watched"; break; }
                 if (why == null)
-                    foreach (var w in Split(I.alertWords.Value, ','))
+                    foreach (var w in Split(Instance.alertWords.Value, ','))
                         if (System.Text.RegularExpressions.Regex.IsMatch(lower, @"(^|\W)" + System.Text.RegularExpressions.Regex.Escape(w.ToLowerInvariant()) + @"($|\W)")) { why = w; break; }
                 if (why == null) return;
                 // The mark colour gets alpha 55 hex (85 of 255, about a third). The text colour is
@@ -835,7 +835,7 @@ namespace EasierAdmin
                 textEntry = "<mark=#" + AlertHex(0f) + "55><color=#" + AlertHex(0.45f) + ">" + textEntry + "</color></mark>";
                 AddAlert("<color=#" + AlertHex(0f) + ">" + sender + "</color> (" + channel.ToString() + "): " + (plain.Length > 90 ? plain.Substring(0, 90) + "..." : plain));
             }
-            catch (System.Exception e) { I.Logger.LogWarning("chat alert: " + e.Message); }
+            catch (System.Exception e) { Instance.Logger.LogWarning("chat alert: " + e.Message); }
         }
 
         static readonly Dictionary<string, string> NiceWw1 = new Dictionary<string, string>
@@ -944,7 +944,7 @@ namespace EasierAdmin
 
         static void AdminChat(string text)
         {
-            if (!I.shareWarns.Value) return;
+            if (!Instance.shareWarns.Value) return;
             try
             {
                 var view = uLinkNetworkConnectionsCollection.LocalNetworkView;
@@ -952,7 +952,7 @@ namespace EasierAdmin
                 SendChatMessagePacket.WriteBitStream(stream, text, (int)TextChatChannel.ADMIN);
                 view.SendRPCToServer("scm", stream);
             }
-            catch (Exception e) { I.Logger.LogWarning("admin chat: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("admin chat: " + e.Message); }
         }
 
         void WatchToggle(int id)
@@ -1047,24 +1047,24 @@ namespace EasierAdmin
             killLogTag = null;
             try
             {
-                if (I == null || !Admin || killer == null || victim == null || killer == victim) return;
+                if (Instance == null || !Admin || killer == null || victim == null || killer == victim) return;
                 var a = scorableAction as PlayerKilledPlayerScorableAction;
                 if (a == null) return;
                 // A kill counts as a teamkill if the game flags it or if both players start in the
                 // same faction. A teamkill never goes on to the FIC check.
                 bool tk = a.TeamKill || (killer.PlayerStartData != null && victim.PlayerStartData != null && killer.PlayerStartData.Faction == victim.PlayerStartData.Faction);
-                if (tk) { if (I.fTk.Value) TrackTk(killer, victim, a); return; }
-                if (!I.fFic.Value || a.KilledMethod != KilledMethod.Shot) return;
+                if (tk) { if (Instance.fTk.Value) TrackTk(killer, victim, a); return; }
+                if (!Instance.fFic.Value || a.KilledMethod != KilledMethod.Shot) return;
                 if (killer.PlayerStartData == null || victim.PlayerStartData == null) return;
                 if (victim.PlayerTransform == null || killer.PlayerTransform == null) return;
                 var vp = victim.PlayerTransform.position;
                 // The shot distance from the game is used when positive. Otherwise it is measured
                 // from the two current positions.
                 float dist = a.Distance > 0f ? a.Distance : UnityEngine.Vector3.Distance(killer.PlayerTransform.position, vp);
-                if (dist < I.ficShooterMin.Value) return;
+                if (dist < Instance.ficShooterMin.Value) return;
                 var mgr = ClientComponentReferenceManager.ClientInstance.clientRoundPlayerManager;
                 var faction = killer.PlayerStartData.Faction;
-                float range = I.ficMeleeRange.Value;
+                float range = Instance.ficMeleeRange.Value;
                 string mate = null;
                 // The search starts at the melee range and keeps the nearest teammate, with <= so
                 // one exactly at the range counts. With range 3 and teammates at 2.5 m and 1.2 m,
@@ -1085,9 +1085,9 @@ namespace EasierAdmin
                 // on restart or with Reset counts.
                 ficCount[who] = c + 1;
                 killLogTag = " <color=#ff4a3d><b>[FIC?]</b></color>";
-                if (I.ficAlert.Value) AddAlert("<color=#ff4a3d><b>FIC?</b></color> " + who + " shot " + PName(victim) + " at " + dist.ToString("0") + " m, " + mate + " was " + best.ToString("0.0") + " m from them (" + (c + 1) + " this round)");
+                if (Instance.ficAlert.Value) AddAlert("<color=#ff4a3d><b>FIC?</b></color> " + who + " shot " + PName(victim) + " at " + dist.ToString("0") + " m, " + mate + " was " + best.ToString("0.0") + " m from them (" + (c + 1) + " this round)");
             }
-            catch (System.Exception e) { I.Logger.LogWarning("fic: " + e.Message); }
+            catch (System.Exception e) { Instance.Logger.LogWarning("fic: " + e.Message); }
         }
 
         // ---------------------------------------------------------------- teamkills
@@ -1114,7 +1114,7 @@ namespace EasierAdmin
             // each menu draw.
             if (listCache != null && Time.unscaledTime - listAt < 0.2f) return listCache;
             // Teamkills from an earlier night are dropped before listing.
-            if ((I.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
+            if ((Instance.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
             listCache = new HashSet<string>(tks.Keys.Concat(ficCount.Keys), System.StringComparer.OrdinalIgnoreCase)
                 .Select(n => { int a, b; tks.TryGetValue(n, out a); ficCount.TryGetValue(n, out b); return new Listed { Name = n, Tk = a, Fic = b }; })
                 .Where(x => x.Tk + x.Fic > 0).OrderByDescending(x => x.Tk + x.Fic).ThenByDescending(x => x.Tk).ThenBy(x => x.Name).ToList();
@@ -1154,7 +1154,7 @@ namespace EasierAdmin
                 foreach (var b in Resources.FindObjectsOfTypeAll<PMenuTabButton>())
                     if (b != null && b.gameObject.scene.IsValid() && b.tabType == PMenuTabType.ROUND_PLAYERS && b.toggle != null) { b.toggle.isOn = true; break; }
             }
-            catch (System.Exception e) { I.Logger.LogWarning("players tab: " + e.Message); }
+            catch (System.Exception e) { Instance.Logger.LogWarning("players tab: " + e.Message); }
             // The search is set to the numeric id, not the name. TickOpenRow expands the row once
             // openAt passes.
             SetSearch(match[0].Id.ToString());
@@ -1193,7 +1193,7 @@ namespace EasierAdmin
                 foreach (var row in RowsField(pnl))
                     if (row.Key != null && row.Key.NetworkPlayerID == id && row.Value != null) { row.Value.SetExpandedPanelState(true); break; }
             }
-            catch (System.Exception e) { I.Logger.LogWarning("open row: " + e.Message); }
+            catch (System.Exception e) { Instance.Logger.LogWarning("open row: " + e.Message); }
         }
 
         static string PName(RoundPlayer p)

@@ -38,7 +38,7 @@ namespace EasierAdmin
         /// the records calls) reach config entries and the logger through it, so they rely on Awake
         /// having run first.
         /// </summary>
-        private static EasierAdminPlugin I;
+        private static EasierAdminPlugin Instance;
         /// <summary>
         /// One bindable action. Its config entry holds the shortcut, a main key of KeyCode.None
         /// means unset, and Run is what Update calls when the shortcut is pressed.
@@ -78,7 +78,7 @@ namespace EasierAdmin
         /// </summary>
         private void Awake()
         {
-            I = this;
+            Instance = this;
             BindConfig();
             BindRecords();
             ResetFunDisplay();
@@ -340,8 +340,8 @@ namespace EasierAdmin
         private static void Tell(string text)
         {
             var cm = ClientComponentReferenceManager.ClientInstance;
-            I.Logger.LogInfo(text);
-            if (!I.fFeedback.Value) return;
+            Instance.Logger.LogInfo(text);
+            if (!Instance.fFeedback.Value) return;
             if (cm == null || cm.clientRoundPlayerManager == null || cm.clientRoundPlayerManager.LocalPlayer == null || !Admin) return;
             // Goes straight to the console instead of through Rc, so a confirmation is not batched
             // with other commands and never sets the not-logged-in notice.
@@ -653,11 +653,11 @@ namespace EasierAdmin
         private static void Rc(IEnumerable<string> cmds)
         {
             var cm = ClientComponentReferenceManager.ClientInstance;
-            if (cm == null || cm.pMenuPanel == null) { I.Logger.LogWarning("not in a server"); return; }
+            if (cm == null || cm.pMenuPanel == null) { Instance.Logger.LogWarning("not in a server"); return; }
             if (!Admin)
             {
                 notLoggedUntil = Time.unscaledTime + 4f;
-                I.Logger.LogWarning("not logged in with rc login: nothing sent");
+                Instance.Logger.LogWarning("not logged in with rc login: nothing sent");
                 return;
             }
             var list = cmds.Where(x => !string.IsNullOrEmpty(x)).ToList();
@@ -730,7 +730,7 @@ namespace EasierAdmin
         /// </summary>
         private static IEnumerable<int> Targets()
         {
-            return Players().Where(p => p.Alive && (I.includeBots.Value || !p.Bot)).Select(p => p.Id);
+            return Players().Where(p => p.Alive && (Instance.includeBots.Value || !p.Bot)).Select(p => p.Id);
         }
 
         // ---------- Give / Take ----------
@@ -953,8 +953,8 @@ namespace EasierAdmin
         {
             // Returns the same variants as the last matching give-all, or else the chosen kind,
             // which Give then rolls per player.
-            if (lastAll != null && lastAllFor == I.pick.Value.ToString()) return lastAll;
-            return new[] { I.pick.Value.ToString() };
+            if (lastAll != null && lastAllFor == Instance.pick.Value.ToString()) return lastAll;
+            return new[] { Instance.pick.Value.ToString() };
         }
 
         /// <summary>
@@ -984,7 +984,7 @@ namespace EasierAdmin
         /// </summary>
         private static void MessageRegiment(string text)
         {
-            var tag = (I.regTag.Value ?? "").Trim();
+            var tag = (Instance.regTag.Value ?? "").Trim();
             if (tag.Length == 0) { Tell("Set a regiment tag first."); return; }
             var ids = Players().Where(p => !p.Bot && string.Equals(p.Tag.Trim(), tag, StringComparison.OrdinalIgnoreCase)).Select(p => p.Id).ToList();
             Rc(ids.Select(id => "serverAdmin privateMessage " + id + " " + Safe(text)));
@@ -1192,7 +1192,7 @@ namespace EasierAdmin
 
         private static void SaveWarns()
         {
-            SaveCounts(I.warnStore, warns);
+            SaveCounts(Instance.warnStore, warns);
         }
 
         /// <summary>
@@ -1279,7 +1279,7 @@ namespace EasierAdmin
             offerUntil = Time.unscaledTime + 30f;
             offerWarn = false;
             offerText = "<b>" + name + "</b> has had their <b>" + Ordinal(n) + "</b> warning. Slay or kick?";
-            offerReason = "Too many warnings: " + I.warnReason.Value;
+            offerReason = "Too many warnings: " + Instance.warnReason.Value;
             AddAlert("<color=#ff6a5a><b>" + Ordinal(n) + " warning</b></color> " + name);
         }
 
@@ -1292,7 +1292,7 @@ namespace EasierAdmin
             offerId = id;
             offerName = name;
             offerUntil = Time.unscaledTime + 30f;
-            offerWarn = I.fWarn.Value;
+            offerWarn = Instance.fWarn.Value;
             offerText = "<b>" + name + "</b> has <b>" + n + "</b> teamkills tonight. Warn, slay or kick?";
             offerReason = "Teamkilling (" + n + " teamkills)";
         }
@@ -1334,7 +1334,7 @@ namespace EasierAdmin
         /// </summary>
         private static void AdminChat(string text)
         {
-            if (!I.shareWarns.Value) return;
+            if (!Instance.shareWarns.Value) return;
             try
             {
                 uLink.NetworkView view = uLinkNetworkConnectionsCollection.LocalNetworkView;
@@ -1342,7 +1342,7 @@ namespace EasierAdmin
                 SendChatMessagePacket.WriteBitStream(stream, text, (int)TextChatChannel.Admin);
                 view.SendRPCToServer("scm", stream);
             }
-            catch (Exception e) { I.Logger.LogWarning("admin chat: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("admin chat: " + e.Message); }
         }
 
         // ---------- chat alerts ----------
@@ -1374,9 +1374,9 @@ namespace EasierAdmin
         private static string AlertHex(float lighten)
         {
             var color = new Color(1f, 0.8f, 0.2f);
-            if (I != null)
+            if (Instance != null)
             {
-                var hex = I.alertColor.Value == AlertColor.Custom ? (I.alertCustom.Value ?? "").Trim() : AlertPresets[I.alertColor.Value];
+                var hex = Instance.alertColor.Value == AlertColor.Custom ? (Instance.alertCustom.Value ?? "").Trim() : AlertPresets[Instance.alertColor.Value];
                 if (hex.Length > 0 && hex[0] != '#') hex = "#" + hex;
                 Color parsed;
                 if (ColorUtility.TryParseHtmlString(hex, out parsed)) color = parsed;
@@ -1414,7 +1414,7 @@ namespace EasierAdmin
         {
             try
             {
-                if (I == null || !Admin || string.IsNullOrEmpty(textEntry)) return;
+                if (Instance == null || !Admin || string.IsNullOrEmpty(textEntry)) return;
                 var plain = Clean(textEntry);
                 // Warnings shared by other admins through admin chat.
                 if (channel == TextChatChannel.Admin && plain.Contains("[EA] WARN "))
@@ -1442,16 +1442,16 @@ namespace EasierAdmin
                 // checked before the alert switch, so callout cards still work with alerts off.
                 var isPlayerChat = entryType == default(TextChatEntryType);
                 if (isPlayerChat && playerID >= 0 && playerID != LocalId()) CheckCallout(playerID, plain);
-                if (!I.fAlerts.Value || !isPlayerChat || playerID < 0 || playerID == LocalId()) return;
+                if (!Instance.fAlerts.Value || !isPlayerChat || playerID < 0 || playerID == LocalId()) return;
                 var sender = NameOf(playerID);
                 var lower = plain.ToLowerInvariant();
                 string why = null;
                 // A watched sender wins. Otherwise the first alert word found as a whole word
                 // decides: the pattern needs a non-word character or an end on each side, so 'tk'
                 // matches 'tk res' but not 'tkd'.
-                if (Split(I.watchNames.Value, ',').Any(w => string.Equals(w, sender, StringComparison.OrdinalIgnoreCase))) why = "watched";
+                if (Split(Instance.watchNames.Value, ',').Any(w => string.Equals(w, sender, StringComparison.OrdinalIgnoreCase))) why = "watched";
                 if (why == null)
-                    foreach (var w in Split(I.alertWords.Value, ','))
+                    foreach (var w in Split(Instance.alertWords.Value, ','))
                         if (System.Text.RegularExpressions.Regex.IsMatch(lower, "(^|\\W)" + System.Text.RegularExpressions.Regex.Escape(w.ToLowerInvariant()) + "($|\\W)")) { why = w; break; }
                 if (why == null) return;
                 // Appending 55 to the six-digit hex gives an eight-digit color whose last pair
@@ -1459,7 +1459,7 @@ namespace EasierAdmin
                 textEntry = "<mark=#" + AlertHex(0f) + "55><color=#" + AlertHex(0.45f) + ">" + textEntry + "</color></mark>";
                 AddAlert("<color=#" + AlertHex(0f) + ">" + sender + "</color> (" + channel + "): " + (plain.Length > 90 ? plain.Substring(0, 90) + "..." : plain));
             }
-            catch (Exception e) { I.Logger.LogWarning("chat alert: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("chat alert: " + e.Message); }
         }
 
         /// <summary>
@@ -1482,7 +1482,7 @@ namespace EasierAdmin
             killLogTag = null;
             try
             {
-                if (I == null || !Admin || killer == null || victim == null || killer == victim) return;
+                if (Instance == null || !Admin || killer == null || victim == null || killer == victim) return;
                 var kill = scorableAction as PlayerKilledPlayerScorableAction;
                 if (kill == null) return;
                 var death = RememberDeath(killer, victim, kill);
@@ -1491,7 +1491,7 @@ namespace EasierAdmin
                 // kills never reach the FIC or FOL checks.
                 if (kill.TeamKill || sameFaction)
                 {
-                    if (I.fTk.Value) TrackTk(killer, victim, kill, death);
+                    if (Instance.fTk.Value) TrackTk(killer, victim, kill, death);
                     return;
                 }
                 if (kill.KilledMethod != KilledMethod.Shot) return;
@@ -1512,16 +1512,16 @@ namespace EasierAdmin
                                 p.PlayerStartData != null && p.PlayerStartData.Faction == side && p.PlayerTransform != null).ToList();
                 // FOL runs before the FIC distance test, so a close-range shot can still be tagged
                 // FOL.
-                if (I.fFol.Value) CheckFol(killer, victim, sameSide, death);
+                if (Instance.fFol.Value) CheckFol(killer, victim, sameSide, death);
                 // FIC needs the shooter at least ficShooterMin from the victim. With a 3 m range
                 // and a 4 m minimum, a kill at 25 m with a teammate 2.1 m from the victim is
                 // tagged. A kill at 3.5 m, or one where the nearest teammate stands 3.2 m away, is
                 // not.
-                if (!I.fFic.Value || dist < I.ficShooterMin.Value) return;
+                if (!Instance.fFic.Value || dist < Instance.ficShooterMin.Value) return;
                 string closest = null;
                 // Starts at the melee range so that only teammates within it count. The nearest
                 // one is named in the alert and the record.
-                float best = I.ficMeleeRange.Value;
+                float best = Instance.ficMeleeRange.Value;
                 foreach (var p in sameSide)
                 {
                     if (p == killer) continue;
@@ -1537,10 +1537,10 @@ namespace EasierAdmin
                 killLogTag += " <color=#ff4a3d><b>[FIC?]</b></color>";
                 death.Tags += " FIC?";
                 Record("fic", name, death.KillerTag, "shot " + death.Victim + " at " + dist.ToString("0") + " m while " + closest + " was in melee with them", null, EventRef(death.Victim));
-                if (I.ficAlert.Value)
+                if (Instance.ficAlert.Value)
                     AddAlert("<color=#ff4a3d><b>FIC?</b></color> " + name + " shot " + PName(victim) + " at " + dist.ToString("0") + " m, " + closest + " was " + best.ToString("0.0") + " m from them (" + (had + 1) + " this round)");
             }
-            catch (Exception e) { I.Logger.LogWarning("fic: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("fic: " + e.Message); }
         }
 
         /// <summary>
@@ -1551,22 +1551,22 @@ namespace EasierAdmin
         /// </summary>
         private static void TrackTk(ClientRoundPlayer killer, ClientRoundPlayer victim, PlayerKilledPlayerScorableAction kill, Death death)
         {
-            if (kill.KilledMethod != KilledMethod.Shot && kill.KilledMethod != KilledMethod.Melee && !I.tkArty.Value) return;
-            if ((I.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
+            if (kill.KilledMethod != KilledMethod.Shot && kill.KilledMethod != KilledMethod.Melee && !Instance.tkArty.Value) return;
+            if ((Instance.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
             var name = PName(killer);
             int n;
             tks.TryGetValue(name, out n);
             n++;
             tks[name] = n;
-            SaveCounts(I.tkStore, tks);
+            SaveCounts(Instance.tkStore, tks);
             // Assigned, not appended, so a teamkill row carries only the TK tag.
             killLogTag = " <color=#ff9a3d><b>[TK " + n + "]</b></color>";
             var how = kill.KilledMethod == KilledMethod.Shot ? "shot" : kill.KilledMethod == KilledMethod.Melee ? "melee" : kill.KilledMethod.ToString();
             death.Tags += " TK";
             Record("tk", name, death.KillerTag, how + " " + death.Victim, null, EventRef(death.Victim));
-            if (I.tkAlert.Value)
+            if (Instance.tkAlert.Value)
                 AddAlert("<color=#ff9a3d><b>Teamkill</b></color> " + name + " killed " + PName(victim) + " (" + how + ", " + Ordinal(n) + " tonight)");
-            if (n >= I.tkMax.Value) OfferTk(killer.NetworkPlayerID, name, n);
+            if (n >= Instance.tkMax.Value) OfferTk(killer.NetworkPlayerID, name, n);
         }
 
         // ---------- listed players (Players page) ----------
@@ -1576,7 +1576,7 @@ namespace EasierAdmin
             // teamkills, merges the names in tks and ficCount and sorts by total, then teamkills,
             // then name. A player with 2 TK and 0 FIC ranks above one with 1 TK and 1 FIC.
             if (listCache != null && Time.unscaledTime - listAt < 0.2f) return listCache;
-            if ((I.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
+            if ((Instance.tkStore.Value ?? "").Split('|')[0] != Today()) tks.Clear();
             listCache = new HashSet<string>(tks.Keys.Concat(ficCount.Keys), StringComparer.OrdinalIgnoreCase)
                 .Select(n =>
                 {
@@ -1640,7 +1640,7 @@ namespace EasierAdmin
                         break;
                     }
             }
-            catch (Exception e) { I.Logger.LogWarning("players tab: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("players tab: " + e.Message); }
             // Filters by the id of the first player found with that name.
             SetSearch(found[0].Id.ToString());
             openId = found[0].Id;
@@ -1686,7 +1686,7 @@ namespace EasierAdmin
                         break;
                     }
             }
-            catch (Exception e) { I.Logger.LogWarning("open row: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogWarning("open row: " + e.Message); }
         }
 
         /// <summary>
@@ -2029,7 +2029,7 @@ namespace EasierAdmin
                 Action a;
                 lock (mainQ) { if (mainQ.Count == 0) break; a = mainQ.Dequeue(); }
                 try { a(); }
-                catch (Exception e) { I.Logger.LogWarning("records: " + e.Message); }
+                catch (Exception e) { Instance.Logger.LogWarning("records: " + e.Message); }
             }
         }
 
@@ -2041,8 +2041,8 @@ namespace EasierAdmin
         /// </summary>
         private static void Http(string pathAndQuery, System.Collections.Specialized.NameValueCollection form, Action<string> done)
         {
-            if (I == null || !I.fRecords.Value || !Admin) return;
-            var url = (I.recordsUrl.Value ?? "").TrimEnd('/') + pathAndQuery;
+            if (Instance == null || !Instance.fRecords.Value || !Admin) return;
+            var url = (Instance.recordsUrl.Value ?? "").TrimEnd('/') + pathAndQuery;
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 string body = null;
@@ -2058,7 +2058,7 @@ namespace EasierAdmin
                         body = form != null ? System.Text.Encoding.UTF8.GetString(wc.UploadValues(url, "POST", form)) : wc.DownloadString(url);
                     }
                 }
-                catch (Exception e) { var msg = e.Message; OnMain(() => I.Logger.LogWarning("records server: " + msg)); }
+                catch (Exception e) { var msg = e.Message; OnMain(() => Instance.Logger.LogWarning("records server: " + msg)); }
                 if (done != null) { var b = body; OnMain(() => done(b)); }
             });
         }
@@ -2108,7 +2108,7 @@ namespace EasierAdmin
             var f = new System.Collections.Specialized.NameValueCollection
             {
                 {"kind", kind}, {"name", name}, {"tag", tag ?? ""}, {"text", text ?? ""},
-                {"by_id", I.deviceId.Value}, {"by_name", LocalName()}, {"server", ServerName()}
+                {"by_id", Instance.deviceId.Value}, {"by_name", LocalName()}, {"server", ServerName()}
             };
             if (noteType != null) f["note_type"] = noteType;
             if (refKey != null) f["ref"] = refKey;
@@ -2154,7 +2154,7 @@ namespace EasierAdmin
             recTitle = name;
             recRows = new List<string[]>();
             recSummary = "Loading...";
-            Http("/api/ea/record?name=" + UrlEncode(name) + "&me=" + UrlEncode(I.deviceId.Value), null, r =>
+            Http("/api/ea/record?name=" + UrlEncode(name) + "&me=" + UrlEncode(Instance.deviceId.Value), null, r =>
             {
                 if (r == null) { recSummary = "Couldn't reach the records server."; return; }
                 var lines = r.Split('\n');
@@ -2245,7 +2245,7 @@ namespace EasierAdmin
                     // Flag posts the row id with this install's id, and the reply text chooses the
                     // message shown.
                     if (GUI.Button(new Rect(view.width - 84f, yy + 2f, 60f, 20f), "Flag"))
-                        Http("/api/ea/flag", new System.Collections.Specialized.NameValueCollection { { "id", id }, { "by_id", I.deviceId.Value } }, res => Tell(res == "ok" ? "Flagged. Entries flagged by 3 admins are hidden." : "Couldn't flag it right now."));
+                        Http("/api/ea/flag", new System.Collections.Specialized.NameValueCollection { { "id", id }, { "by_id", Instance.deviceId.Value } }, res => Tell(res == "ok" ? "Flagged. Entries flagged by 3 admins are hidden." : "Couldn't flag it right now."));
                     yy += rowH;
                 }
             }
@@ -2316,13 +2316,13 @@ namespace EasierAdmin
         private static void CheckFol(ClientRoundPlayer killer, ClientRoundPlayer victim, List<RoundPlayer> sameSide, Death death)
         {
             var kp = killer.PlayerTransform.position;
-            float radius = I.folRadius.Value;
+            float radius = Instance.folRadius.Value;
             int near = sameSide.Count(p => p != killer && Vector3.Distance(p.PlayerTransform.position, kp) <= radius);
-            if (near >= I.folMin.Value) return;
+            if (near >= Instance.folMin.Value) return;
             var killerName = PName(killer);
             killLogTag += " <color=#e0b13d><b>[FOL?]</b></color>";
             death.Tags += " FOL?";
-            if (I.folAlert.Value) AddAlert("<color=#e0b13d><b>FOL?</b></color> " + killerName + " shot " + PName(victim) + " with " + near + " teammate" + (near == 1 ? "" : "s") + " beside them");
+            if (Instance.folAlert.Value) AddAlert("<color=#e0b13d><b>FOL?</b></color> " + killerName + " shot " + PName(victim) + " with " + near + " teammate" + (near == 1 ? "" : "s") + " beside them");
             Record("fol", killerName, death.KillerTag, "shot " + death.Victim + " with " + near + " teammate(s) in line", null, EventRef(death.Victim));
         }
 
@@ -2332,12 +2332,12 @@ namespace EasierAdmin
             // Looks for a callout word, then builds a card aimed at a player: the speaker's killer
             // if the speaker died in the last two minutes, or a player named in the message. With
             // no target there is no card.
-            if (!I.fCallouts.Value) return;
+            if (!Instance.fCallouts.Value) return;
             // Spaces on both ends let the \W on each side of the pattern match at the start or end
             // of the message.
             string lower = " " + plain.ToLowerInvariant() + " ";
             string kind = null;
-            foreach (var w in Split(I.calloutWords.Value, ','))
+            foreach (var w in Split(Instance.calloutWords.Value, ','))
                 if (System.Text.RegularExpressions.Regex.IsMatch(lower, @"\W" + System.Text.RegularExpressions.Regex.Escape(w.ToLowerInvariant()) + @"\W")) { kind = w.ToUpperInvariant(); break; }
             if (kind == null) return;
             var speaker = NameOf(playerID);
