@@ -2268,7 +2268,7 @@ namespace EasierAdmin
             /// Kind is the matched callout word in capitals.
             /// </summary>
             public string Speaker, Said, Kind;
-            public Death D;                 // the speaker's own recent death, if it fits
+            public Death Death;             // the speaker's own recent death, if it fits
             public string Target;           // the player the card points at
             public int TargetId = -1;
             public string Rec = "";         // their record counts
@@ -2343,15 +2343,15 @@ namespace EasierAdmin
             var speaker = NameOf(playerID);
             var card = new Card { Speaker = speaker, Said = plain.Length > 70 ? plain.Substring(0, 70) + "..." : plain, Kind = kind, Until = Time.unscaledTime + 45f };
             Death d;
-            if (lastDeath.TryGetValue(speaker, out d) && Time.unscaledTime - d.At < 120f) { card.D = d; card.Target = d.Killer; card.TargetId = d.KillerId; }
+            if (lastDeath.TryGetValue(speaker, out d) && Time.unscaledTime - d.At < 120f) { card.Death = d; card.Target = d.Killer; card.TargetId = d.KillerId; }
             var named = NamedPlayer(lower, speaker);
             // A named player other than the recent killer becomes the target, and the death is
             // dropped when its killer is not that player.
-            if (named != null && (card.D == null || !string.Equals(named.Value.Name, card.D.Killer, StringComparison.OrdinalIgnoreCase)))
+            if (named != null && (card.Death == null || !string.Equals(named.Value.Name, card.Death.Killer, StringComparison.OrdinalIgnoreCase)))
             {
                 card.Target = named.Value.Name;
                 card.TargetId = named.Value.Id;
-                if (card.D != null && card.D.KillerId != named.Value.Id) card.D = null;
+                if (card.Death != null && card.Death.KillerId != named.Value.Id) card.Death = null;
             }
             if (card.Target == null) return;
             // One card per speaker, newest first, three at most, each lasting 45 seconds.
@@ -2396,20 +2396,20 @@ namespace EasierAdmin
             foreach (var c in cards.ToList())
             {
                 string body = "<color=#" + AlertHex(0f) + "><b>" + c.Kind + "</b></color> " + Clean(c.Speaker) + ": \"" + Clean(c.Said) + "\"\n" +
-                    (c.D != null ? "killed by <b>" + Clean(c.D.Killer) + "</b> (" + c.D.How + (c.D.Dist > 0 ? ", " + c.D.Dist.ToString("0") + " m" : "") + ")" + (c.D.Tags.Length > 0 ? " <color=#ff6a5a><b>[" + c.D.Tags.Trim() + "]</b></color>" : "") : "names <b>" + Clean(c.Target) + "</b>") +
+                    (c.Death != null ? "killed by <b>" + Clean(c.Death.Killer) + "</b> (" + c.Death.How + (c.Death.Dist > 0 ? ", " + c.Death.Dist.ToString("0") + " m" : "") + ")" + (c.Death.Tags.Length > 0 ? " <color=#ff6a5a><b>[" + c.Death.Tags.Trim() + "]</b></color>" : "") : "names <b>" + Clean(c.Target) + "</b>") +
                     (c.Rec.Length > 0 ? "\n<color=#cccccc>On record: " + c.Rec + "</color>" : "");
                 // The extra 30 px leaves room for the button row at the bottom of the card.
                 float h = style.CalcHeight(new GUIContent(body), w) + 30f;
                 GUI.Box(new Rect(x, y, w, h), body, style);
                 float bx = x + 8f, by = y + h - 28f, bw = 72f;
-                if (c.D != null && GUI.Button(new Rect(bx, by, bw, 22f), "Revive"))
+                if (c.Death != null && GUI.Button(new Rect(bx, by, bw, 22f), "Revive"))
                 {
-                    Rc("serverAdmin revive " + c.D.VictimId + " " + Safe(c.Kind + " res"));
-                    Record("revive", c.D.Killer, c.D.KillerTag, c.D.Victim + " revived (" + c.Kind + " res)", null, EventRef(c.D.Victim) + "|rev");
-                    Tell("Revived " + c.D.Victim + ".");
+                    Rc("serverAdmin revive " + c.Death.VictimId + " " + Safe(c.Kind + " res"));
+                    Record("revive", c.Death.Killer, c.Death.KillerTag, c.Death.Victim + " revived (" + c.Kind + " res)", null, EventRef(c.Death.Victim) + "|rev");
+                    Tell("Revived " + c.Death.Victim + ".");
                     c.Until = 0f;
                 }
-                if (c.D != null) bx += bw + 4f;
+                if (c.Death != null) bx += bw + 4f;
                 if (c.TargetId >= 0 && fWarn.Value && GUI.Button(new Rect(bx, by, bw, 22f), "Warn"))
                 {
                     // The card's callout word becomes the warning reason for this one Warn, and
