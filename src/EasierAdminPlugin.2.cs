@@ -619,7 +619,7 @@ namespace EasierAdmin
                 // Left and right mouse are skipped so the click that opened listening is not taken
                 // as the key.
                 if (k == KeyCode.None || k == KeyCode.Mouse0 || k == KeyCode.Mouse1) continue;
-                if (Mods.Contains(k)) continue;
+                if (ModifierKeys.Contains(k)) continue;
                 if (!Input.GetKeyDown(k)) continue;
                 var mods = new List<KeyCode>();
                 // Either Ctrl, Shift or Alt is stored as the left-side key.
@@ -647,7 +647,7 @@ namespace EasierAdmin
             }
         }
 
-        static readonly KeyCode[] Mods = { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt };
+        static readonly KeyCode[] ModifierKeys = { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt };
         static KeyCode[] allKeys;
 
         static bool Typing()

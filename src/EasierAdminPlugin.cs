@@ -735,7 +735,7 @@ namespace EasierAdmin
 
         // ---------- Give / Take ----------
         // Weapon types. "Give" picks one random variant of the chosen type by name.
-        private static readonly KeyCode[] Mods = { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt };
+        private static readonly KeyCode[] ModifierKeys = { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt };
         /// <summary>
         /// Every KeyCode value, filled by Listen on first use and reused for later scans.
         /// </summary>
@@ -1031,7 +1031,7 @@ namespace EasierAdmin
             {
                 // Skips the left and right mouse buttons and bare modifier keys, so a menu click
                 // is not taken as the key and a modifier never becomes the main key.
-                if (key == KeyCode.None || key == KeyCode.Mouse0 || key == KeyCode.Mouse1 || Mods.Contains(key) || !Input.GetKeyDown(key)) continue;
+                if (key == KeyCode.None || key == KeyCode.Mouse0 || key == KeyCode.Mouse1 || ModifierKeys.Contains(key) || !Input.GetKeyDown(key)) continue;
                 var mods = new List<KeyCode>();
                 // Either side of Ctrl, Shift or Alt is stored as the left key, so the left and
                 // right modifiers make the same shortcut.
